@@ -1,0 +1,272 @@
+using System;
+using Microsoft.Win32;
+using System.Diagnostics;
+using System.Collections;
+using System.Xml;
+using System.Runtime.InteropServices;
+using System.ComponentModel;
+
+namespace GarviVio
+{
+	class Program
+	{
+		#region user32
+		[DllImport("user32.dll", SetLastError=true)]
+		static extern bool MoveWindow(IntPtr hWnd, int x, int y, int width, int height, bool repaint);
+		#endregion user32
+	
+		static void Main(string[] args)
+		{
+			if (args.Length == 0)
+			{
+				Console.WriteLine("");
+				Console.WriteLine("Usage");
+				Console.WriteLine("");
+				
+				Console.WriteLine("  Get Version Information:");
+				Console.WriteLine("  BelvinixPutty -v");
+				Console.WriteLine("");
+				
+				Console.WriteLine("  Get Help Information:");
+				Console.WriteLine("  BelvinixPutty -h");
+				Console.WriteLine("");
+				
+				Console.WriteLine("  Get Key Option Information:");
+				Console.WriteLine("  BelvinixPutty -k profile_name");
+				Console.WriteLine("");
+				
+				Console.WriteLine("  Open Putty Windows from Config File:");
+				Console.WriteLine("  BelvinixPutty -f config_file");
+				Console.WriteLine("");
+				
+				return;
+			}
+	
+			string s_switch = Convert.ToString(args[0]);
+			string s_config_file = "";
+			string s_profile_name = "";
+			
+			//verify switch
+			switch (s_switch)
+			{
+				case "-f":
+					if (args.Length > 1)
+					{
+						s_config_file = Convert.ToString(args[1]);
+						OpenWindows(s_config_file);
+					}
+					else
+					{
+						Console.WriteLine("");
+						Console.WriteLine("Usage");
+						Console.WriteLine("");
+				
+						Console.WriteLine("  Get Version Information:");
+						Console.WriteLine("  BelvinixPutty -v");
+						Console.WriteLine("");
+				
+						Console.WriteLine("  Get Help Information:");
+						Console.WriteLine("  BelvinixPutty -h");
+						Console.WriteLine("");
+				
+						Console.WriteLine("  Get Key Option Information:");
+						Console.WriteLine("  BelvinixPutty -k profile_name");
+						Console.WriteLine("");
+				
+						Console.WriteLine("  Open Putty Windows from Config File:");
+						Console.WriteLine("  BelvinixPutty -f config_file");
+						Console.WriteLine("");
+					}
+					break;
+				case "-v":
+					Console.WriteLine("");
+					Console.WriteLine("BelvinixPutty v0.0001 (2011-02-14)");
+					Console.WriteLine("Created by Alex Example");
+					Console.WriteLine("Necessitated by Sam Sample");
+					Console.WriteLine("Copyright 2011 BelvinixSoftware");
+					Console.WriteLine("");
+					Console.WriteLine("PuTTY Rulez!!");
+					Console.WriteLine("");
+					break;
+				case "-k":
+					if (args.Length > 1)					
+					{
+						s_profile_name = Convert.ToString(args[1]);
+						Console.WriteLine("");
+						Console.WriteLine("Options:");
+						Console.WriteLine("");
+						Console.WriteLine(GetValues(s_profile_name));
+					}
+					else
+					{
+						Console.WriteLine("");
+						Console.WriteLine("Usage");
+						Console.WriteLine("");
+				
+						Console.WriteLine("  Get Version Information:");
+						Console.WriteLine("  BelvinixPutty -v");
+						Console.WriteLine("");
+				
+						Console.WriteLine("  Get Help Information:");
+						Console.WriteLine("  BelvinixPutty -h");
+						Console.WriteLine("");
+				
+						Console.WriteLine("  Get Key Option Information:");
+						Console.WriteLine("  BelvinixPutty -k profile_name");
+						Console.WriteLine("");
+				
+						Console.WriteLine("  Open Putty Windows from Config File:");
+						Console.WriteLine("  BelvinixPutty -f config_file");
+						Console.WriteLine("");
+					}
+					break;
+				case "-h":
+					Console.WriteLine("");
+					Console.WriteLine("Usage");
+					Console.WriteLine("");
+				
+					Console.WriteLine("  Get Version Information:");
+					Console.WriteLine("  BelvinixPutty -v");
+					Console.WriteLine("");
+				
+					Console.WriteLine("  Get Help Information:");
+					Console.WriteLine("  BelvinixPutty -h");
+					Console.WriteLine("");
+				
+					Console.WriteLine("  Get Key Option Information:");
+					Console.WriteLine("  BelvinixPutty -k profile_name");
+					Console.WriteLine("");
+				
+					Console.WriteLine("  Open Putty Windows from Config File:");
+					Console.WriteLine("  BelvinixPutty -f config_file");
+					Console.WriteLine("");
+					break;
+				default:
+					s_config_file = Convert.ToString(args[0]);
+					OpenWindows(s_config_file);
+					break;
+			}
+		}
+
+		static private void OpenWindows(string s_config_file)
+		{
+			try
+			{
+				string s_putty_location = "";
+				
+				ArrayList alWindows = new ArrayList();
+		
+				XmlDocument xDoc1 = new XmlDocument();
+				xDoc1.Load(s_config_file);
+		
+				XmlElement xRoot1 = xDoc1.DocumentElement;
+				XmlNodeList xList1 = xRoot1.SelectNodes("/PuttyConfig");
+				
+				foreach (XmlNode xNode1 in xList1)
+				{
+					s_putty_location = xNode1["PuttyLocation"].InnerText;
+					
+					XmlNodeList xList2 = xNode1.SelectNodes("PuttyWindow");
+					
+					foreach (XmlNode xNode2 in xList2)
+					{
+						Hashtable htWindow = new Hashtable();
+						
+						XmlNodeList xList3 = xNode2.ChildNodes;
+						
+						foreach (XmlNode xNode3 in xList3)
+						{
+							htWindow[xNode3.Name] = xNode3.InnerText;
+						}
+
+						alWindows.Add(htWindow);
+					}
+				}
+				
+				for (int i = 0; i < alWindows.Count; i++)
+				{
+					Hashtable htWindow1 = (Hashtable)alWindows[i];
+					
+					//get the session name
+					string s_profile_name_temp = (string)htWindow1["Profile"];
+					string s_profile_name = s_profile_name_temp.Replace(" ", "%20");
+					
+					//get the window coordinates
+					int y = Convert.ToInt32(htWindow1["Top"]);
+					int x = Convert.ToInt32(htWindow1["Left"]);
+					
+					//create process
+					Process p1 = new Process();
+					p1.StartInfo.FileName = s_putty_location;
+					p1.StartInfo.Arguments = "-load \"" + s_profile_name_temp.Replace("\"", "\\\"") + "\"";
+					
+		            RegistryKey rk1 = Registry.CurrentUser;
+		            RegistryKey rk2 = rk1.OpenSubKey("Software\\SimonTatham\\PuTTY\\Sessions\\" + s_profile_name, true);
+
+					ArrayList alRegKeys = new ArrayList();
+					Hashtable htStoredKeys = new Hashtable();
+					
+					foreach (string s_current_key in rk2.GetValueNames())
+					{
+						alRegKeys.Add(s_current_key);
+						if (htWindow1.ContainsKey(s_current_key))
+						{
+							htStoredKeys[s_current_key] = rk2.GetValue(s_current_key);
+						}
+					}
+					
+					foreach (string s_key_name in htStoredKeys.Keys)
+					{
+						if (Convert.ToString(rk2.GetValueKind(s_key_name)).Equals("DWord"))
+						{
+							rk2.SetValue(s_key_name, Convert.ToInt32(htWindow1[s_key_name]));
+						}
+						else
+						{
+							rk2.SetValue(s_key_name, Convert.ToString(htWindow1[s_key_name]));
+						}
+					}
+
+					p1.Start();
+					p1.WaitForInputIdle();
+
+		            bool success = MoveWindow(p1.MainWindowHandle, x, y, 800, 800, true);
+		            if(!success) throw new System.ComponentModel.Win32Exception();				
+					
+					foreach (string s_key_name in htStoredKeys.Keys)
+					{
+						rk2.SetValue(s_key_name, htStoredKeys[s_key_name]);
+					}
+				}
+			}
+			catch (Exception exc1)
+			{
+				Console.WriteLine("\nERROR [The System Cannot Find Your Profile File OR Your Profile File is Formatted Incorrectly.]\n");
+			}
+		}
+
+		static private string GetValues(string s_profile_name)
+		{
+			string s_values = "";
+			
+			string s_profile_name2 = s_profile_name.Replace(" ", "%20");
+			
+		    RegistryKey rk1 = Registry.CurrentUser;
+		    RegistryKey rk2 = rk1.OpenSubKey("Software\\SimonTatham\\PuTTY\\Sessions\\" + s_profile_name2, true);
+		    
+		    try
+		    {
+			    foreach (string s_current_key in rk2.GetValueNames())
+			    {
+					s_values = s_values + " - " + s_current_key.ToString() + "\n";
+			    }
+		    }
+		    catch (Exception exc1)
+		    {			    
+				s_values += "ERROR [Please specify an EXISTING USER-CREATED profile.]\n";
+		    }
+		    
+		    return s_values;
+		}
+	}
+}

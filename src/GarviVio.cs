@@ -215,27 +215,32 @@ namespace GarviVio
 						}
 					}
 					
-					foreach (string s_key_name in htStoredKeys.Keys)
+					try
 					{
-						if (Convert.ToString(rk2.GetValueKind(s_key_name)).Equals("DWord"))
+						foreach (string s_key_name in htStoredKeys.Keys)
 						{
-							rk2.SetValue(s_key_name, Convert.ToInt32(htWindow1[s_key_name]));
+							if (Convert.ToString(rk2.GetValueKind(s_key_name)).Equals("DWord"))
+							{
+								rk2.SetValue(s_key_name, Convert.ToInt32(htWindow1[s_key_name]));
+							}
+							else
+							{
+								rk2.SetValue(s_key_name, Convert.ToString(htWindow1[s_key_name]));
+							}
 						}
-						else
-						{
-							rk2.SetValue(s_key_name, Convert.ToString(htWindow1[s_key_name]));
-						}
+
+						p1.Start();
+						p1.WaitForInputIdle();
+
+			            bool success = MoveWindow(p1.MainWindowHandle, x, y, 800, 800, true);
+			            if(!success) throw new System.ComponentModel.Win32Exception();				
 					}
-
-					p1.Start();
-					p1.WaitForInputIdle();
-
-		            bool success = MoveWindow(p1.MainWindowHandle, x, y, 800, 800, true);
-		            if(!success) throw new System.ComponentModel.Win32Exception();				
-					
-					foreach (string s_key_name in htStoredKeys.Keys)
+					finally
 					{
-						rk2.SetValue(s_key_name, htStoredKeys[s_key_name]);
+						foreach (string s_key_name in htStoredKeys.Keys)
+						{
+							rk2.SetValue(s_key_name, htStoredKeys[s_key_name]);
+						}
 					}
 				}
 			}

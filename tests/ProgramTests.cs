@@ -73,15 +73,24 @@ namespace GarviVio.Tests
 		{
 			string putty = Path.GetFullPath(Path.Combine(Folder, "../../../../stubs/putty"));
 			string config = Path.Combine(Folder, "windows-test.xml");
-			File.WriteAllText(config, "<PuttyConfig><PuttyLocation>" + putty + "</PuttyLocation>"
-				+ "<PuttyWindow><Profile>Belvinix Test</Profile><Top>10</Top><Left>20</Left><HostName>other.test</HostName><PortNumber>2222</PortNumber></PuttyWindow>"
-				+ "<PuttyWindow><Profile>Belvinix Test</Profile><Top>30</Top><Left>840</Left></PuttyWindow></PuttyConfig>");
+			string windows = "<PuttyWindow><Profile>Belvinix Test</Profile><Top>10</Top><Left>20</Left><HostName>other.test</HostName><PortNumber>2222</PortNumber></PuttyWindow>"
+				+ "<PuttyWindow><Profile>Belvinix Test</Profile><Top>30</Top><Left>840</Left></PuttyWindow></PuttyConfig>";
+			File.WriteAllText(config, "<PuttyConfig><PuttyLocation>" + putty + "</PuttyLocation>" + windows);
 
 			string output = Run("-f \"" + config + "\"");
 
 			Assert.Equal(2, output.Split(new[] { "putty: [-load] [Belvinix Test]\n" }, StringSplitOptions.None).Length - 1);
 			Assert.Contains("MoveWindow handle=0 x=20 y=10 width=800 height=800", output);
 			Assert.Contains("MoveWindow handle=0 x=840 y=30 width=800 height=800", output);
+			AssertSessionRestored();
+
+			File.WriteAllText(config, "<PuttyConfig><PuttyLocation>" + putty + "-missing</PuttyLocation>" + windows);
+			Assert.Contains("ERROR [The System Cannot Find Your Profile File", Run("-f \"" + config + "\""));
+			AssertSessionRestored();
+		}
+
+		static void AssertSessionRestored()
+		{
 			using (RegistryKey key = Registry.CurrentUser.OpenSubKey(SessionKey))
 			{
 				Assert.Equal("example.test", key.GetValue("HostName"));

@@ -42,7 +42,7 @@ namespace GarviVio
 				return;
 			}
 	
-			string s_switch = Convert.ToString(args[0]);
+			string s_switch = args[0];
 			string s_config_file = "";
 			string s_profile_name = "";
 			
@@ -52,7 +52,7 @@ namespace GarviVio
 				case "-f":
 					if (args.Length > 1)
 					{
-						s_config_file = Convert.ToString(args[1]);
+						s_config_file = args[1];
 						OpenWindows(s_config_file);
 					}
 					else
@@ -91,7 +91,7 @@ namespace GarviVio
 				case "-k":
 					if (args.Length > 1)					
 					{
-						s_profile_name = Convert.ToString(args[1]);
+						s_profile_name = args[1];
 						Console.WriteLine("");
 						Console.WriteLine("Options:");
 						Console.WriteLine("");
@@ -142,7 +142,7 @@ namespace GarviVio
 					Console.WriteLine("");
 					break;
 				default:
-					s_config_file = Convert.ToString(args[0]);
+					s_config_file = args[0];
 					OpenWindows(s_config_file);
 					break;
 			}
@@ -203,12 +203,10 @@ namespace GarviVio
 		            RegistryKey rk1 = Registry.CurrentUser;
 		            RegistryKey rk2 = rk1.OpenSubKey("Software\\SimonTatham\\PuTTY\\Sessions\\" + s_profile_name, true);
 
-					ArrayList alRegKeys = new ArrayList();
 					Hashtable htStoredKeys = new Hashtable();
 					
 					foreach (string s_current_key in rk2.GetValueNames())
 					{
-						alRegKeys.Add(s_current_key);
 						if (htWindow1.ContainsKey(s_current_key))
 						{
 							htStoredKeys[s_current_key] = rk2.GetValue(s_current_key);
@@ -219,7 +217,7 @@ namespace GarviVio
 					{
 						foreach (string s_key_name in htStoredKeys.Keys)
 						{
-							if (Convert.ToString(rk2.GetValueKind(s_key_name)).Equals("DWord"))
+							if (rk2.GetValueKind(s_key_name) == RegistryValueKind.DWord)
 							{
 								rk2.SetValue(s_key_name, Convert.ToInt32(htWindow1[s_key_name]));
 							}
@@ -244,7 +242,7 @@ namespace GarviVio
 					}
 				}
 			}
-			catch (Exception exc1)
+			catch (Exception)
 			{
 				Console.WriteLine("\nERROR [The System Cannot Find Your Profile File OR Your Profile File is Formatted Incorrectly.]\n");
 			}
@@ -263,10 +261,10 @@ namespace GarviVio
 		    {
 			    foreach (string s_current_key in rk2.GetValueNames())
 			    {
-					s_values = s_values + " - " + s_current_key.ToString() + "\n";
+					s_values = s_values + " - " + s_current_key + "\n";
 			    }
 		    }
-		    catch (Exception exc1)
+		    catch (Exception)
 		    {			    
 				s_values += "ERROR [Please specify an EXISTING USER-CREATED profile.]\n";
 		    }

@@ -188,8 +188,8 @@ namespace GarviVio
 					Hashtable htWindow1 = (Hashtable)alWindows[i];
 					
 					//get the session name
-					string s_profile_name_temp = (string)htWindow1["Profile"];
-					string s_profile_name = s_profile_name_temp.Replace(" ", "%20");
+					string s_profile_name = (string)htWindow1["Profile"];
+					string s_profile_key = s_profile_name.Replace(" ", "%20");
 					
 					//get the window coordinates
 					int y = Convert.ToInt32(htWindow1["Top"]);
@@ -198,10 +198,10 @@ namespace GarviVio
 					//create process
 					Process p1 = new Process();
 					p1.StartInfo.FileName = s_putty_location;
-					p1.StartInfo.Arguments = "-load \"" + s_profile_name_temp.Replace("\"", "\\\"") + "\"";
+					p1.StartInfo.Arguments = "-load \"" + s_profile_name.Replace("\"", "\\\"") + "\"";
 					
 		            RegistryKey rk1 = Registry.CurrentUser;
-		            RegistryKey rk2 = rk1.OpenSubKey("Software\\SimonTatham\\PuTTY\\Sessions\\" + s_profile_name, true);
+		            RegistryKey rk2 = rk1.OpenSubKey("Software\\SimonTatham\\PuTTY\\Sessions\\" + s_profile_key, true);
 
 					Hashtable htStoredKeys = new Hashtable();
 					
@@ -252,10 +252,10 @@ namespace GarviVio
 		{
 			string s_values = "";
 			
-			string s_profile_name2 = s_profile_name.Replace(" ", "%20");
+			string s_profile_key = s_profile_name.Replace(" ", "%20");
 			
 		    RegistryKey rk1 = Registry.CurrentUser;
-		    RegistryKey rk2 = rk1.OpenSubKey("Software\\SimonTatham\\PuTTY\\Sessions\\" + s_profile_name2, true);
+		    RegistryKey rk2 = rk1.OpenSubKey("Software\\SimonTatham\\PuTTY\\Sessions\\" + s_profile_key, true);
 		    
 		    try
 		    {

@@ -156,27 +156,27 @@ namespace GarviVio
 				
 				ArrayList alWindows = new ArrayList();
 		
-				XmlDocument xDoc1 = new XmlDocument();
-				xDoc1.Load(s_config_file);
+				XmlDocument xDoc = new XmlDocument();
+				xDoc.Load(s_config_file);
 		
-				XmlElement xRoot1 = xDoc1.DocumentElement;
-				XmlNodeList xList1 = xRoot1.SelectNodes("/PuttyConfig");
+				XmlElement xRoot = xDoc.DocumentElement;
+				XmlNodeList xConfigs = xRoot.SelectNodes("/PuttyConfig");
 				
-				foreach (XmlNode xNode1 in xList1)
+				foreach (XmlNode xConfig in xConfigs)
 				{
-					s_putty_location = xNode1["PuttyLocation"].InnerText;
+					s_putty_location = xConfig["PuttyLocation"].InnerText;
 					
-					XmlNodeList xList2 = xNode1.SelectNodes("PuttyWindow");
+					XmlNodeList xWindows = xConfig.SelectNodes("PuttyWindow");
 					
-					foreach (XmlNode xNode2 in xList2)
+					foreach (XmlNode xWindow in xWindows)
 					{
 						Hashtable htWindow = new Hashtable();
 						
-						XmlNodeList xList3 = xNode2.ChildNodes;
+						XmlNodeList xChildren = xWindow.ChildNodes;
 						
-						foreach (XmlNode xNode3 in xList3)
+						foreach (XmlNode xChild in xChildren)
 						{
-							htWindow[xNode3.Name] = xNode3.InnerText;
+							htWindow[xChild.Name] = xChild.InnerText;
 						}
 
 						alWindows.Add(htWindow);
@@ -185,31 +185,31 @@ namespace GarviVio
 				
 				for (int i = 0; i < alWindows.Count; i++)
 				{
-					Hashtable htWindow1 = (Hashtable)alWindows[i];
+					Hashtable htWindow = (Hashtable)alWindows[i];
 					
 					//get the session name
-					string s_profile_name = (string)htWindow1["Profile"];
+					string s_profile_name = (string)htWindow["Profile"];
 					string s_profile_key = s_profile_name.Replace(" ", "%20");
 					
 					//get the window coordinates
-					int y = Convert.ToInt32(htWindow1["Top"]);
-					int x = Convert.ToInt32(htWindow1["Left"]);
+					int y = Convert.ToInt32(htWindow["Top"]);
+					int x = Convert.ToInt32(htWindow["Left"]);
 					
 					//create process
-					Process p1 = new Process();
-					p1.StartInfo.FileName = s_putty_location;
-					p1.StartInfo.Arguments = "-load \"" + s_profile_name.Replace("\"", "\\\"") + "\"";
+					Process pPutty = new Process();
+					pPutty.StartInfo.FileName = s_putty_location;
+					pPutty.StartInfo.Arguments = "-load \"" + s_profile_name.Replace("\"", "\\\"") + "\"";
 					
-		            RegistryKey rk1 = Registry.CurrentUser;
-		            RegistryKey rk2 = rk1.OpenSubKey("Software\\SimonTatham\\PuTTY\\Sessions\\" + s_profile_key, true);
+		            RegistryKey rkUser = Registry.CurrentUser;
+		            RegistryKey rkSession = rkUser.OpenSubKey("Software\\SimonTatham\\PuTTY\\Sessions\\" + s_profile_key, true);
 
 					Hashtable htStoredKeys = new Hashtable();
 					
-					foreach (string s_current_key in rk2.GetValueNames())
+					foreach (string s_current_key in rkSession.GetValueNames())
 					{
-						if (htWindow1.ContainsKey(s_current_key))
+						if (htWindow.ContainsKey(s_current_key))
 						{
-							htStoredKeys[s_current_key] = rk2.GetValue(s_current_key);
+							htStoredKeys[s_current_key] = rkSession.GetValue(s_current_key);
 						}
 					}
 					
@@ -217,27 +217,27 @@ namespace GarviVio
 					{
 						foreach (string s_key_name in htStoredKeys.Keys)
 						{
-							if (rk2.GetValueKind(s_key_name) == RegistryValueKind.DWord)
+							if (rkSession.GetValueKind(s_key_name) == RegistryValueKind.DWord)
 							{
-								rk2.SetValue(s_key_name, Convert.ToInt32(htWindow1[s_key_name]));
+								rkSession.SetValue(s_key_name, Convert.ToInt32(htWindow[s_key_name]));
 							}
 							else
 							{
-								rk2.SetValue(s_key_name, Convert.ToString(htWindow1[s_key_name]));
+								rkSession.SetValue(s_key_name, Convert.ToString(htWindow[s_key_name]));
 							}
 						}
 
-						p1.Start();
-						p1.WaitForInputIdle();
+						pPutty.Start();
+						pPutty.WaitForInputIdle();
 
-			            bool success = MoveWindow(p1.MainWindowHandle, x, y, 800, 800, true);
+			            bool success = MoveWindow(pPutty.MainWindowHandle, x, y, 800, 800, true);
 			            if(!success) throw new System.ComponentModel.Win32Exception();				
 					}
 					finally
 					{
 						foreach (string s_key_name in htStoredKeys.Keys)
 						{
-							rk2.SetValue(s_key_name, htStoredKeys[s_key_name]);
+							rkSession.SetValue(s_key_name, htStoredKeys[s_key_name]);
 						}
 					}
 				}
@@ -254,12 +254,12 @@ namespace GarviVio
 			
 			string s_profile_key = s_profile_name.Replace(" ", "%20");
 			
-		    RegistryKey rk1 = Registry.CurrentUser;
-		    RegistryKey rk2 = rk1.OpenSubKey("Software\\SimonTatham\\PuTTY\\Sessions\\" + s_profile_key, true);
+		    RegistryKey rkUser = Registry.CurrentUser;
+		    RegistryKey rkSession = rkUser.OpenSubKey("Software\\SimonTatham\\PuTTY\\Sessions\\" + s_profile_key, true);
 		    
 		    try
 		    {
-			    foreach (string s_current_key in rk2.GetValueNames())
+			    foreach (string s_current_key in rkSession.GetValueNames())
 			    {
 					s_values = s_values + " - " + s_current_key + "\n";
 			    }
